@@ -110,6 +110,73 @@ namespace Pma5110Keyfob.UsbCommunication
         }
         #endregion
 
+        #region Enumeration
+        /// <summary>
+        /// Returns a device for each attached dual-port bridge. The driver lists each port as a
+        /// node of its own, with the port letter after the board's serial number and, after a
+        /// space, after its description. The board data is taken from the port A node, and the
+        /// location ID of port B from the port B node.
+        /// </summary>
+        public static IList<Tda5230Device> GetDevices()
+        {
+            FTD2XXNative.FT_STATUS status;
+            UInt32 count;
+
+            status = FTD2XXNative.FT_CreateDeviceInfoList(out count);
+            CheckStatus("FT_CreateDeviceInfoList", status);
+
+            List<Ft2232Device> boards = new List<Ft2232Device>();
+            Dictionary<String, UInt32> locationIdsPortB = new Dictionary<String, UInt32>();
+
+            for (UInt32 i = 0; i < count; i++)
+            {
+                UInt32 flags;
+                UInt32 type;
+                UInt32 id;
+                UInt32 locationId;
+                IntPtr handle;
+                Byte[] serialNumber = new Byte[16];
+                Byte[] description = new Byte[64];
+
+                status = FTD2XXNative.FT_GetDeviceInfoDetail(i, out flags, out type, out id, out locationId, serialNumber, description, out handle);
+                CheckStatus("FT_GetDeviceInfoDetail", status);
+
+                String serial = GetString(serialNumber);
+                String text = GetString(description);
+
+                if (serial.EndsWith("B"))
+                {
+                    locationIdsPortB[serial.Substring(0, serial.Length - 1)] = locationId;
+                }
+                else if (serial.EndsWith("A"))
+                {
+                    Ft2232Device board = new Ft2232Device();
+                    board.Set_Flags(flags);
+                    board.Set_Type((D2xxType)type);
+                    board.Set_VendorId((Int32)(id >> 16));
+                    board.Set_ProductId((Int32)(id & 0xffff));
+                    board.Set_LocationIdPortA(locationId);
+                    board.Set_SerialNumber(serial.Substring(0, serial.Length - 1));
+                    board.Set_Description(text.Substring(0, Math.Max(text.Length - 1, 0)).TrimEnd());
+                    boards.Add(board);
+                }
+            }
+
+            // Only a board with both port nodes is a dual-port bridge.
+            List<Tda5230Device> devices = new List<Tda5230Device>();
+            foreach (Ft2232Device board in boards)
+            {
+                UInt32 locationIdPortB;
+                if (locationIdsPortB.TryGetValue(board.SerialNumber, out locationIdPortB))
+                {
+                    board.Set_LocationIdPortB(locationIdPortB);
+                    devices.Add(new Tda5230Device(board));
+                }
+            }
+            return devices;
+        }
+        #endregion
+
         #region Device Information
 
         public Int64 Flags
@@ -1092,6 +1159,15 @@ namespace Pma5110Keyfob.UsbCommunication
             {
                 throw new Exception(String.Format("{0} returned {1}.", name, status));
             }
+        }
+
+        /// <summary>
+        /// The driver fills fixed-size buffers with zero-terminated ASCII strings.
+        /// </summary>
+        private static String GetString(Byte[] buffer)
+        {
+            Int32 length = Array.IndexOf(buffer, (Byte)0);
+            return System.Text.Encoding.ASCII.GetString(buffer, 0, length < 0 ? buffer.Length : length);
         }
 
         #endregion

@@ -14,7 +14,7 @@ namespace Pma5110Keyfob.UsbCommunication
 
         #region Enums
 
-        public enum FT_STATUS : uint
+        public enum FT_STATUS : UInt32
         {
             FT_OK = 0,
             FT_INVALID_HANDLE,
@@ -42,44 +42,44 @@ namespace Pma5110Keyfob.UsbCommunication
         /// All is FT_PURGE_RX (1) and FT_PURGE_TX (2) together.
         /// </summary>
         [Flags]
-        public enum FT_PurgeFlags : uint
+        public enum FT_PurgeFlags : UInt32
         {
             All = 3
         }
 
-        public enum BitModes : byte
+        public enum BitModes : Byte
         {
             ResetBitMode = 0x00,
             MPSSE = 0x02
         }
 
-        public enum WordLength : byte
+        public enum WordLength : Byte
         {
             FT_BITS_8 = 8
         }
 
-        public enum StopBits : byte
+        public enum StopBits : Byte
         {
             FT_STOP_BITS_2 = 2
         }
 
-        public enum Parity : byte
+        public enum Parity : Byte
         {
             FT_PARITY_NONE = 0
         }
 
-        public enum FlowControl : ushort
+        public enum FlowControl : UInt16
         {
             FT_FLOW_NONE = 0x0000
         }
 
         [Flags]
-        public enum FT_EventFlags : uint
+        public enum FT_EventFlags : UInt32
         {
             FT_EVENT_RXCHAR = 1
         }
 
-        public enum FT_OpenExFlags : uint
+        public enum FT_OpenExFlags : UInt32
         {
             FT_OPEN_BY_SERIAL_NUMBER = 1
         }

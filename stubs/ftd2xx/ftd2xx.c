@@ -483,8 +483,18 @@ FT_STATUS FT_GetStatus(FT_HANDLE handle, uint32_t *rx, uint32_t *tx, uint32_t *e
     WITH_CHANNEL(handle, *rx = ch->rx_len; *tx = 0; *events = 0);
 }
 
+/* Waits, as the driver does, until count bytes are queued or the read timeout (in ms) runs out. */
 FT_STATUS FT_Read(FT_HANDLE handle, uint8_t *buffer, uint32_t count, uint32_t *read)
 {
+    for (uint32_t waited = 0;; waited++) {
+        pthread_mutex_lock(&lock);
+        struct channel *ch = find(handle);
+        int ready = !ch || (uint32_t)ch->rx_len >= count || waited >= ch->read_timeout;
+        pthread_mutex_unlock(&lock);
+        if (ready)
+            break;
+        usleep(1000);
+    }
     WITH_CHANNEL(handle,
         uint32_t n = (uint32_t)ch->rx_len < count ? (uint32_t)ch->rx_len : count;
         memcpy(buffer, ch->rx, n);

@@ -391,9 +391,10 @@ namespace Pma5110Keyfob.UsbCommunication
         }
 
         /// <summary>
-        /// The interrupt thread is not joined. It sees isRunning false at its next loop check, at
-        /// most about one second later, since its wait times out after 1000 ms. Any exception while
-        /// closing is swallowed.
+        /// The interrupt thread is not joined. It sees isRunning false, or that it is no longer
+        /// interruptThread, at its next loop check, at most about one second later, since its wait
+        /// times out after 1000 ms. So an Open within that second does not keep it running. Any
+        /// exception while closing is swallowed.
         /// </summary>
         public void Close()
         {
@@ -505,6 +506,8 @@ namespace Pma5110Keyfob.UsbCommunication
         private void Dispose(Boolean disposing)
         {
             {
+                // Stops the interrupt thread as Close does.
+                this.isRunning = false;
                 ClosePortA();
                 ClosePortB();
 
@@ -827,7 +830,10 @@ namespace Pma5110Keyfob.UsbCommunication
                     CheckPortBOpen();
                     Write(this.handlePortB, new Byte[] { 0xD4 });
 
-                    this.responseAvailable.WaitOne();
+                    if (!this.responseAvailable.WaitOne(2000, false))
+                    {
+                        throw new Exception("Read Register failed.");
+                    }
 
                     if (this.response.Type != CommandType.ReadFifo || !this.response.Succeeded)
                     {
@@ -848,8 +854,8 @@ namespace Pma5110Keyfob.UsbCommunication
         #region ThreadProc
 
         /// <summary>
-        /// Runs until isRunning is false. Each pass waits up to 1 s for data on port B, so a stop
-        /// request is seen within about a second.
+        /// Runs until isRunning is false or Close has let go of this thread. Each pass waits up to
+        /// 1 s for data on port B, so a stop request is seen within about a second.
         /// </summary>
         private void InterruptThreadProc()
         {
@@ -865,7 +871,7 @@ namespace Pma5110Keyfob.UsbCommunication
 
             ftdiBuffer = new Byte[256];
 
-            while (this.isRunning)
+            while (this.isRunning && this.interruptThread == Thread.CurrentThread)
             {
                 try
                 {
@@ -882,7 +888,7 @@ namespace Pma5110Keyfob.UsbCommunication
                                 ftdiBuffer = new Byte[rxBytes];
 
                             // Read data
-                            status = FTD2XXNative.FT_Read(this.handlePortB, ftdiBuffer, ftdiBuffer.Length, out bytesRead);
+                            status = FTD2XXNative.FT_Read(this.handlePortB, ftdiBuffer, rxBytes, out bytesRead);
 
                             if (status == FTD2XXNative.FT_STATUS.FT_OK)
                             {
@@ -1078,9 +1084,13 @@ namespace Pma5110Keyfob.UsbCommunication
             EventHandler<TdaInterruptEventArgs> handler = this.tdaInterruptReceived;
             if (handler != null)
             {
-                // BeginInvoke runs the handlers on a thread-pool thread, so the interrupt thread
-                // does not wait for them. EndInvoke in the callback completes the call.
-                handler.BeginInvoke(this, args, result => handler.EndInvoke(result), null);
+                // BeginInvoke runs each handler on a thread-pool thread, so the interrupt thread
+                // does not wait for them. It takes a single target, hence one call per handler.
+                // EndInvoke in the callback completes the call.
+                foreach (EventHandler<TdaInterruptEventArgs> target in handler.GetInvocationList())
+                {
+                    target.BeginInvoke(this, args, result => target.EndInvoke(result), null);
+                }
             }
         }
 

@@ -22,7 +22,7 @@ namespace Pma5110Keyfob.UsbCommunication
         private IntPtr handlePortA;
         private IntPtr handlePortB;
 
-        private Int32 dateRate;
+        private Int32 dataRate;
 
         /// <summary>
         /// Every chip command holds this lock across its request and reply. So only one command is
@@ -550,17 +550,17 @@ namespace Pma5110Keyfob.UsbCommunication
         #region Data Rate
 
         /// <summary>
-        /// dateRate starts at 0, so the first non-zero value is always sent, and setting the
+        /// dataRate starts at 0, so the first non-zero value is always sent, and setting the
         /// current value again sends nothing.
         /// </summary>
         public Int32 DataRate
         {
-            get { return this.dateRate; }
+            get { return this.dataRate; }
             set
             {
                 CheckPortAOpen();
 
-                if (value != this.dateRate)
+                if (value != this.dataRate)
                 {
                     // divisor = 12 / (value / 1000 * 2) - 1, truncated toward zero. For example,
                     // 1000 gives 12 / 2 - 1 = 5, sent as 0x86 0x05 0x00, and 700 gives 7.57, sent
@@ -574,7 +574,7 @@ namespace Pma5110Keyfob.UsbCommunication
                     buffer[2] = (Byte)((divisor >> 8) & 0xff);
 
                     Write(this.handlePortA, buffer);
-                    this.dateRate = value;
+                    this.dataRate = value;
                 }
             }
         }

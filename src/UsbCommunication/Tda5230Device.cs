@@ -371,8 +371,8 @@ namespace Pma5110Keyfob.UsbCommunication
                 this.dataAvailableEvent = new AutoResetEvent(false);
 
                 // Register Data Available Event for port B
-                var status2 = FTD2XXNative.FT_SetEventNotification(this.handlePortB, FTD2XXNative.FT_EventFlags.FT_EVENT_RXCHAR, this.dataAvailableEvent.SafeWaitHandle);
-                CheckStatus("FT_SetEventNotification", status2);
+                var notificationStatus = FTD2XXNative.FT_SetEventNotification(this.handlePortB, FTD2XXNative.FT_EventFlags.FT_EVENT_RXCHAR, this.dataAvailableEvent.SafeWaitHandle);
+                CheckStatus("FT_SetEventNotification", notificationStatus);
 
 
                 // Start thread for receiving interrupts
@@ -906,7 +906,7 @@ namespace Pma5110Keyfob.UsbCommunication
                                     }
                                     else
                                     {
-                                        Int32 status2;
+                                        Int32 interruptStatus;
                                         Int32 fifoStatus;
                                         Byte[] fifoData;
 
@@ -917,7 +917,7 @@ namespace Pma5110Keyfob.UsbCommunication
                                         // from 0 to 1020.
                                         lock (this.SyncRoot)
                                         {
-                                            status2 = this.ReadRegister(0x04);
+                                            interruptStatus = this.ReadRegister(0x04);
                                             fifoStatus = 0;
                                             fifoData = new Byte[16];
                                             for (Int32 i = 0; i < 4; i++)
@@ -928,7 +928,7 @@ namespace Pma5110Keyfob.UsbCommunication
                                         }
 
                                         // The event is raised only after the lock is released.
-                                        this.OnTdaInterruptReceived(new TdaInterruptEventArgs(status2, fifoStatus, fifoData));
+                                        this.OnTdaInterruptReceived(new TdaInterruptEventArgs(interruptStatus, fifoStatus, fifoData));
                                     }
                                 }
                             }

@@ -817,13 +817,13 @@ namespace Pma5110Keyfob.UsbCommunication
 
                     Write(this.handlePortA, outBuffer);
                     // The reply is 5 bytes: 4 data bytes, then the status byte.
-                    Byte[] answerTemp = Read(this.handlePortA, 5);
+                    Byte[] reply = Read(this.handlePortA, 5);
 
                     // First 4 bytes with data
-                    Buffer.BlockCopy(answerTemp, 0, buffer, offset, 4);
+                    Buffer.BlockCopy(reply, 0, buffer, offset, 4);
 
                     // Last byte with FIFO status
-                    answer = answerTemp[4];
+                    answer = reply[4];
                 }
                 else
                 {

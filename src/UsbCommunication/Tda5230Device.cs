@@ -565,7 +565,7 @@ namespace Pma5110Keyfob.UsbCommunication
                     // divisor = 12 / (value / 1000 * 2) - 1, truncated toward zero. For example,
                     // 1000 gives 12 / 2 - 1 = 5, sent as 0x86 0x05 0x00, and 700 gives 7.57, sent
                     // as 7.
-                    Int32 divisor = (Int32)(12.0 / ((((double)value) / 1000.0) * 2) - 1);
+                    Int32 divisor = (Int32)(12.0 / ((value / 1000.0) * 2) - 1);
 
                     Byte[] buffer = new Byte[3];
                     buffer[0] = 0x86;
